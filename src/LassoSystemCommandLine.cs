@@ -19,7 +19,7 @@ public class LassoSystemCommandLine : Lasso
 {
     internal const string FieldNameCommandToComplete = "command_to_complete";
     private bool hasRun;
-    private readonly CliRootCommand _cliRootCommand;
+    private readonly RootCommand _cliRootCommand;
 
     private TelemetryBackend _telemetryBackend;
     private ITelemetryService? _appTelemetryService;
@@ -32,7 +32,7 @@ public class LassoSystemCommandLine : Lasso
         "Configure the minimum log level to show.\nAllowed values  trace, debug, info, warn, warning, error, critical, fatal, none, off.";
 
     public LassoSystemCommandLine(
-        CliRootCommand cliRootCommand,
+        RootCommand cliRootCommand,
         LassoOptions options,
         IServiceCollection? serviceCollection = null,
         IEnv? env = null,
@@ -58,9 +58,12 @@ public class LassoSystemCommandLine : Lasso
 
         // Recursive makes --verbosity and --debug accepted after any subcommand, not only at the
         // root.
-        var verbosity = new CliOption<string>("--verbosity")
+        // With this HelpName and Description, help prints the verbosity row as
+        // _verbosityFirstColumn followed by _verbositySecondColumn.
+        var verbosity = new Option<string>("--verbosity")
         {
-            Description = "Specifies the verbosity level",
+            Description = _verbositySecondColumn,
+            HelpName = "debug",
             Recursive = true,
             Arity = ArgumentArity.ExactlyOne
         };
@@ -68,7 +71,7 @@ public class LassoSystemCommandLine : Lasso
 
         // Arity Zero makes --debug a flag; its value is read from the raw args on line 94, not
         // from the parse result.
-        var debug = new CliOption<string>("--debug")
+        var debug = new Option<string>("--debug")
         {
             Description = "Turn off telemetry reporting.",
             Recursive = true,
@@ -152,9 +155,6 @@ public class LassoSystemCommandLine : Lasso
         if (_cliRootCommand.Action is null)
         {
             var action = new CustomHelpAction();
-            action.Builder.CustomizeSymbol(verbosity,
-                firstColumnText: _ => _verbosityFirstColumn,
-                secondColumnText: _ => _verbositySecondColumn);
             // The ! assumes the root command already carries a HelpOption; without one this
             // throws.
             _cliRootCommand.Options.Where(o => o is HelpOption).FirstOrDefault()!.Action = action;
@@ -172,8 +172,8 @@ public class LassoSystemCommandLine : Lasso
             // The TreatUnmatchedTokensAsErrors flags of the whole command tree are saved here and
             // put back on line 170, after UseHost has been applied.
             var commandErrorConfiguration = PopulateCommandErrorConfiguration(_cliRootCommand);
-            var cliConfiguration = new CliConfiguration(_cliRootCommand);
-            cliConfiguration.UseHost(_ => Host.CreateDefaultBuilder(), host =>
+            var cliConfiguration = new InvocationConfiguration();
+            _cliRootCommand.UseHost(_ => Host.CreateDefaultBuilder(), host =>
             {
                 host.ConfigureServices(services =>
                 {
@@ -188,28 +188,21 @@ public class LassoSystemCommandLine : Lasso
 
             serviceProvider = BuildServiceProvider();
 
-            FixTreatUnmatchedTokensAsErrors(cliConfiguration.RootCommand, commandErrorConfiguration);
+            FixTreatUnmatchedTokensAsErrors(_cliRootCommand, commandErrorConfiguration);
             // With the default handler off, exceptions from the command reach the catch below,
             // which records them in telemetry.
             cliConfiguration.EnableDefaultExceptionHandler = false;
 
-            parseResult = cliConfiguration.Parse(args);
+            parseResult = _cliRootCommand.Parse(args);
             SystemCommandLineTelemetryFieldsFactory.SetSelectedCommand(parseResult);
 
-            // We need to customize the help action twice, once above and again here after
-            // the parse result is constructed.
+            // Help actions print their help without invoking a command, so no host is started.
             switch (parseResult.Action)
             {
                 case HelpAction act:
-                    act.Builder.CustomizeSymbol(verbosity,
-                        firstColumnText: _ => _verbosityFirstColumn,
-                        secondColumnText: _ => _verbositySecondColumn);
                     exitCode = act.Invoke(parseResult);
                     break;
                 case CustomHelpAction act:
-                    act.Builder.CustomizeSymbol(verbosity,
-                        firstColumnText: _ => _verbosityFirstColumn,
-                        secondColumnText: _ => _verbositySecondColumn);
                     exitCode = act.InvokeAsync(parseResult).Result;
                     break;
                 case ParseErrorAction act:
@@ -219,9 +212,9 @@ public class LassoSystemCommandLine : Lasso
                     break;
                 default:
                 { 
-                    // .Result blocks until the async command finishes, so Execute stays
-                    // synchronous.
-                    exitCode = parseResult.InvokeAsync().Result;
+                    // GetResult blocks until the async command finishes, so Execute stays
+                    // synchronous, and rethrows the command's own exception.
+                    exitCode = parseResult.InvokeAsync(cliConfiguration).GetAwaiter().GetResult();
                     break;
                 }
             }
@@ -339,15 +332,15 @@ public class LassoSystemCommandLine : Lasso
         }
 
         // Parse before completions so we know which one to select.
-        var cliConfiguration = new CliConfiguration(_cliRootCommand);
+        var cliConfiguration = new InvocationConfiguration();
         cliConfiguration.EnableDefaultExceptionHandler = false;
-        var parseResult = cliConfiguration.Parse(args);
+        var parseResult = _cliRootCommand.Parse(args);
         {
             try
             {
                 // Telemetry runs in the finally block, so it is recorded even if completion
                 // throws; _appTelemetryService is only set when this request was sampled.
-                return parseResult.InvokeAsync().Result;
+                return parseResult.InvokeAsync(cliConfiguration).Result;
             }
             finally
             {
@@ -484,7 +477,7 @@ public class LassoSystemCommandLine : Lasso
     /// shape; Subcommands stays null for a leaf, which the loop never reaches because a leaf has
     /// zero subcommands.
     /// </summary>
-    private void FixTreatUnmatchedTokensAsErrors(CliCommand cliCommand, CommandErrorConfiguration originalCommand)
+    private void FixTreatUnmatchedTokensAsErrors(Command cliCommand, CommandErrorConfiguration originalCommand)
     {
         cliCommand.TreatUnmatchedTokensAsErrors = originalCommand.TreatUnmatchedTokensAsErrors;
         for (var i = 0; i <  cliCommand.Subcommands.Count; i++)
@@ -493,7 +486,7 @@ public class LassoSystemCommandLine : Lasso
         }
     }
 
-    private CommandErrorConfiguration PopulateCommandErrorConfiguration(CliCommand cliCommand)
+    private CommandErrorConfiguration PopulateCommandErrorConfiguration(Command cliCommand)
     {
         var commandErrorConfiguration = new CommandErrorConfiguration();
         commandErrorConfiguration.TreatUnmatchedTokensAsErrors = cliCommand.TreatUnmatchedTokensAsErrors;
@@ -511,18 +504,18 @@ public class LassoSystemCommandLine : Lasso
     }
 }
 
-public class CustomHelpAction : AsynchronousCliAction
+public class CustomHelpAction : AsynchronousCommandLineAction
 {
-    private HelpBuilder _builder;
+    private HelpAction _builder;
 
-    public HelpBuilder Builder
+    public HelpAction Builder
     {
         get
         {
             if (_builder == null)
             {
                 // Redirected output has no window width, so lines are never wrapped.
-                _builder = new HelpBuilder(Console.IsOutputRedirected ? Int32.MaxValue : Console.WindowWidth);
+                _builder = new HelpAction { MaxWidth = Console.IsOutputRedirected ? Int32.MaxValue : Console.WindowWidth };
             }
 
             return _builder;
@@ -538,11 +531,7 @@ public class CustomHelpAction : AsynchronousCliAction
     /// </summary>
     public override Task<int> InvokeAsync(ParseResult parseResult, CancellationToken cancellationToken = default)
     {
-        var output = parseResult.Configuration.Output;
-        var context = new HelpContext(Builder,
-             parseResult.CommandResult.Command,
-         output, parseResult);
-        Builder.Write(context);
+        Builder.Invoke(parseResult);
         return Task.FromResult(0);
     }
 }
@@ -553,7 +542,7 @@ public class CommandErrorConfiguration
     public List<CommandErrorConfiguration> Subcommands;
 }
 
-public sealed class CompletionAction : SynchronousCliAction
+public sealed class CompletionAction : SynchronousCommandLineAction
 {
     private readonly SuggestDirective _directive;
 
@@ -570,7 +559,7 @@ public sealed class CompletionAction : SynchronousCliAction
         var posInt = !string.IsNullOrEmpty(pos) ? int.Parse(pos) : 0;
 
         // Only the last non-directive token is parsed again to produce the completions.
-        var text = parseResult.Tokens.LastOrDefault(t => t.Type != CliTokenType.Directive)?.Value ?? "";
+        var text = parseResult.Tokens.LastOrDefault(t => t.Type != TokenType.Directive)?.Value ?? "";
 
         var completions = parseResult.RootCommandResult.Command
                                 .Parse(text, parseResult.Configuration)
@@ -578,7 +567,7 @@ public sealed class CompletionAction : SynchronousCliAction
                                 .OrderBy(s => !char.IsLetter(s.Label.FirstOrDefault()))
                                 .ThenBy(s => s.Label).ToList();
 
-        parseResult.Configuration.Output.WriteLine(string.Join(Environment.NewLine, completions));
+        parseResult.InvocationConfiguration.Output.WriteLine(string.Join(Environment.NewLine, completions));
         return 0;
     }
 }

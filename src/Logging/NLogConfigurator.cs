@@ -18,6 +18,7 @@ namespace Microsoft.Office.Lasso.Logging
     using global::NLog.Targets;
     using global::NLog.Targets.Wrappers;
     using LogLevel = Microsoft.Extensions.Logging.LogLevel;
+    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     /// <summary>
     /// Builds NLog console and JSON file targets; console colours adapt to the current console

@@ -16,5 +16,13 @@ public enum TelemetryOutput
     /// <summary>
     /// Telemetry is sent tot he application insights
     /// </summary>
-    ApplicationInsights
+    ApplicationInsights,
+    /// <summary>
+    /// Telemetry is not sent; events are only logged at debug level
+    /// </summary>
+    None,
+    /// <summary>
+    /// No backend has been chosen
+    /// </summary>
+    Unset
 }
