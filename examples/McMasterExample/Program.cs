@@ -1,6 +1,7 @@
 using System.IO.Abstractions;
 using LassoExamples;
 using McMaster.Extensions.CommandLineUtils;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Lasso;
 using Microsoft.Office.Lasso.Extensions;
@@ -23,7 +24,7 @@ public class Program
 }
 
 [Command("greet", Description = "Greets someone.")]
-public class GreetCommand(ILogger<GreetCommand> logger, CommandExecuteEventData eventData)
+public class GreetCommand(ILogger<GreetCommand> logger, IServiceProvider services)
 {
     [Option("--name", Description = "Who to greet.")]
     public string? Name { get; set; }
@@ -37,7 +38,8 @@ public class GreetCommand(ILogger<GreetCommand> logger, CommandExecuteEventData 
         }
         logger.LogSuccess($"Hello, {Name}!");
         logger.LogSubInfo($"{Name} has {Name.Length} letters.");
-        eventData.Add("name_length", Name.Length);
+        // Registered only while telemetry is on.
+        services.GetService<CommandExecuteEventData>()?.Add("name_length", Name.Length);
         return 0;
     }
 }

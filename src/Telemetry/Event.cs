@@ -1,5 +1,6 @@
 using System.IO.Abstractions;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Microsoft.Office.Lasso.Telemetry
 {
@@ -9,7 +10,7 @@ namespace Microsoft.Office.Lasso.Telemetry
     /// </summary>
     public class Event
     {
-        private static readonly JsonSerializerOptions Indented = new JsonSerializerOptions { WriteIndented = true };
+        private static readonly JsonSerializerOptions Indented = new JsonSerializerOptions { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
         public string Name { get; }
         public EventData EventData { get; }
@@ -30,7 +31,7 @@ namespace Microsoft.Office.Lasso.Telemetry
         /// </summary>
         public string Store(IFileSystem fileSystem)
         {
-            var path = fileSystem.Path.GetTempFileName();
+            var path = fileSystem.Path.Combine(fileSystem.Path.GetTempPath(), fileSystem.Path.GetRandomFileName() + ".tmp");
             fileSystem.File.WriteAllText(path, JsonSerializer.Serialize(new StoredEvent(Name, EventData.Properties, IngestionToken)));
             return path;
         }
