@@ -196,7 +196,7 @@ public class LassoSystemCommandLine : Lasso
             parseResult = _cliRootCommand.Parse(args);
             SystemCommandLineTelemetryFieldsFactory.SetSelectedCommand(parseResult);
 
-            // Help actions print their help without invoking a command, so no host is started.
+            // -h prints its help here; a bare root's help runs as the root's action, in the host.
             switch (parseResult.Action)
             {
                 case HelpAction act:
