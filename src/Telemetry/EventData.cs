@@ -9,7 +9,7 @@ namespace Microsoft.Office.Lasso.Telemetry
     {
         public Dictionary<string, string> Properties { get; } = new Dictionary<string, string>();
 
-        public void Add(string name, string value) => Properties[name] = value ?? string.Empty;
+        public void Add(string name, string? value) => Properties[name] = value ?? string.Empty;
 
         public void Add(string name, bool value) => Add(name, value.ToString());
 
