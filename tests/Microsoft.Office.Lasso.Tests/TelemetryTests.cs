@@ -194,8 +194,7 @@ public class TelemetryTests
         public string ConnectionString { get; }
 
         public string Received(int requests) =>
-            WaitFor(() => { lock (_bodies) return _bodies.ToList(); }, bodies => bodies.Count >= requests) is var bodies
-                ? string.Join("\n", bodies) : "";
+            string.Join("\n", WaitFor(() => { lock (_bodies) return _bodies.ToList(); }, bodies => bodies.Count >= requests));
 
         private async Task Serve()
         {
