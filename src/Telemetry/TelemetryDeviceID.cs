@@ -63,7 +63,7 @@ namespace Microsoft.Office.Lasso.Telemetry
             {
                 using Stream fs = filesystem.File.OpenRead(configFilePath);
 
-                return await JsonSerializer.DeserializeAsync<MetaObject>(fs).ConfigureAwait(false);
+                return await JsonSerializer.DeserializeAsync<MetaObject>(fs).ConfigureAwait(false) ?? new MetaObject();
             }
             catch (Exception e) when (e is JsonException || e is FileNotFoundException)
             {
@@ -90,17 +90,19 @@ namespace Microsoft.Office.Lasso.Telemetry
 
             try
             {
-                // Before writing the config file, check whether file already exists
+                // Before writing the config file, check whether file already holds an id
                 // as part of request from other process.
-                if (filesystem.File.Exists(configFilePath))
+                var existing = filesystem.File.Exists(configFilePath) ? ReadConfigObjectAsync(filesystem, appName).Result : null;
+                if (!string.IsNullOrEmpty(existing?.DeviceID))
                 {
                     // Another process wrote the file between our read and taking the mutex; its id
                     // wins so both agree.
-                    return ReadConfigObjectAsync(filesystem, appName).Result;
+                    return existing;
                 }
                 else
                 {
-                    using Stream fs = filesystem.File.Open(configFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                    // Create truncates a corrupt file, so none of its bytes trail the new JSON.
+                    using Stream fs = filesystem.File.Open(configFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                     using Utf8JsonWriter writer = new Utf8JsonWriter(fs);
                     JsonSerializer.Serialize(writer, configObject);
                 }
