@@ -99,6 +99,7 @@ namespace Microsoft.Office.Lasso.Logging
                 case ConsoleOutputColor.DarkGreen:
                 case ConsoleOutputColor.DarkCyan:
                 case ConsoleOutputColor.DarkRed:
+                case ConsoleOutputColor.DarkMagenta:
                 case ConsoleOutputColor.DarkGray:
                 case ConsoleOutputColor.Blue:
                 case ConsoleOutputColor.Red:
@@ -109,7 +110,6 @@ namespace Microsoft.Office.Lasso.Logging
                         return ConsoleOutputColor.Gray;
                     }
                 case ConsoleOutputColor.Black:
-                case ConsoleOutputColor.DarkMagenta:
                 case ConsoleOutputColor.DarkYellow:
                 case ConsoleOutputColor.Gray:
                 case ConsoleOutputColor.Green:
