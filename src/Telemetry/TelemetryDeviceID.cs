@@ -92,8 +92,9 @@ namespace Microsoft.Office.Lasso.Telemetry
             {
                 // Before writing the config file, check whether file already holds an id
                 // as part of request from other process.
-                var existing = filesystem.File.Exists(configFilePath) ? ReadConfigObjectAsync(filesystem, appName).Result : null;
-                if (!string.IsNullOrEmpty(existing?.DeviceID))
+                // A missing file reads as an object with no id.
+                var existing = ReadConfigObjectAsync(filesystem, appName).Result;
+                if (!string.IsNullOrEmpty(existing.DeviceID))
                 {
                     // Another process wrote the file between our read and taking the mutex; its id
                     // wins so both agree.
