@@ -69,8 +69,8 @@ public class LassoSystemCommandLine : Lasso
         };
         verbosity.AcceptOnlyFromAmong("trace", "debug", "info", "warn", "warning", "error", "critical", "fatal", "none", "off");
 
-        // Arity Zero makes --debug a flag; its value is read from the raw args on line 94, not
-        // from the parse result.
+        // Arity Zero makes --debug a flag; its value is read from the raw args below, not from
+        // the parse result.
         var debug = new Option<string>("--debug")
         {
             Description = "Turn off telemetry reporting.",
@@ -107,7 +107,7 @@ public class LassoSystemCommandLine : Lasso
         if (_debug)
         {
             // In debug mode telemetry goes to standard output; this must precede
-            // TelemetryBackend() on line 101, which reads the backend setting.
+            // TelemetryBackend() below, which reads the backend setting.
             TelemetryConfig.Backend = TelemetryOutput.StandardOut;
         }
 
@@ -170,7 +170,7 @@ public class LassoSystemCommandLine : Lasso
         try
         {
             // The TreatUnmatchedTokensAsErrors flags of the whole command tree are saved here and
-            // put back on line 170, after UseHost has been applied.
+            // put back by FixTreatUnmatchedTokensAsErrors, after UseHost has been applied.
             var commandErrorConfiguration = PopulateCommandErrorConfiguration(_cliRootCommand);
             var cliConfiguration = new InvocationConfiguration();
             _cliRootCommand.UseHost(_ => Host.CreateDefaultBuilder(), host =>
