@@ -172,7 +172,7 @@ public class LassoSystemCommandLine : Lasso
             // The TreatUnmatchedTokensAsErrors flags of the whole command tree are saved here and
             // put back by FixTreatUnmatchedTokensAsErrors, after UseHost has been applied.
             var commandErrorConfiguration = PopulateCommandErrorConfiguration(_cliRootCommand);
-            var cliConfiguration = new InvocationConfiguration();
+            var invocationConfiguration = new InvocationConfiguration();
             _cliRootCommand.UseHost(_ => Host.CreateDefaultBuilder(), host =>
             {
                 host.ConfigureServices(services =>
@@ -180,9 +180,9 @@ public class LassoSystemCommandLine : Lasso
                     AddServicesToHostServiceCollection(services);
                 });
 
-                host.ConfigureLogging((x, y) =>
+                host.ConfigureLogging((context, logging) =>
                 {
-                    y.AddFilter<Microsoft.Extensions.Logging.Console.ConsoleLoggerProvider>("Microsoft.Hosting.Lifetime", LogLevel.Error);
+                    logging.AddFilter<Microsoft.Extensions.Logging.Console.ConsoleLoggerProvider>("Microsoft.Hosting.Lifetime", LogLevel.Error);
                 });
             });
 
@@ -191,7 +191,7 @@ public class LassoSystemCommandLine : Lasso
             FixTreatUnmatchedTokensAsErrors(_cliRootCommand, commandErrorConfiguration);
             // With the default handler off, exceptions from the command reach the catch below,
             // which records them in telemetry.
-            cliConfiguration.EnableDefaultExceptionHandler = false;
+            invocationConfiguration.EnableDefaultExceptionHandler = false;
 
             parseResult = _cliRootCommand.Parse(args);
             SystemCommandLineTelemetryFieldsFactory.SetSelectedCommand(parseResult);
@@ -214,7 +214,7 @@ public class LassoSystemCommandLine : Lasso
                 { 
                     // GetResult blocks until the async command finishes, so Execute stays
                     // synchronous, and rethrows the command's own exception.
-                    exitCode = parseResult.InvokeAsync(cliConfiguration).GetAwaiter().GetResult();
+                    exitCode = parseResult.InvokeAsync(invocationConfiguration).GetAwaiter().GetResult();
                     break;
                 }
             }
@@ -332,15 +332,15 @@ public class LassoSystemCommandLine : Lasso
         }
 
         // Parse before completions so we know which one to select.
-        var cliConfiguration = new InvocationConfiguration();
-        cliConfiguration.EnableDefaultExceptionHandler = false;
+        var invocationConfiguration = new InvocationConfiguration();
+        invocationConfiguration.EnableDefaultExceptionHandler = false;
         var parseResult = _cliRootCommand.Parse(args);
         {
             try
             {
                 // Telemetry runs in the finally block, so it is recorded even if completion
                 // throws; _appTelemetryService is only set when this request was sampled.
-                return parseResult.InvokeAsync(cliConfiguration).Result;
+                return parseResult.InvokeAsync(invocationConfiguration).Result;
             }
             finally
             {
