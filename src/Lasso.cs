@@ -110,15 +110,15 @@ public class Lasso
     /// Precedence is explicit argument, then LASSO_DEBUG parsed as a bool ("true" in any case),
     /// then DefaultVerbosity. The result is also kept in UsedVerbosity.
     /// </summary>
-    internal string GetVerbosity(string? _verbosityArgValue = null)
+    internal string GetVerbosity(string? verbosityArgValue = null)
     {
-        if (!string.IsNullOrEmpty(_verbosityArgValue))
-            UsedVerbosity = _verbosityArgValue;
+        if (!string.IsNullOrEmpty(verbosityArgValue))
+            UsedVerbosity = verbosityArgValue;
         else
         {
             // A value that does not parse as a bool, such as "1", counts as false.
-            var _envDebug = bool.TryParse(Env.Get(LASSO_DEBUG), out var debugValue) && debugValue;
-            if (_envDebug)
+            var envDebug = bool.TryParse(Env.Get(LASSO_DEBUG), out var debugValue) && debugValue;
+            if (envDebug)
                 UsedVerbosity = "debug";
             else
                 UsedVerbosity = NLogConfigurator.VerbosityFromMSLogLevel(Options.DefaultVerbosity);
@@ -163,7 +163,7 @@ public class Lasso
     internal int SendAsyncTelemetry(string[] args, TelemetryBackend telemetryBackend)
     {
         var filePath = args[1];
-        Logger.LogDebug($"Logging event from file " + filePath);
+        Logger.LogDebug("Logging event from file " + filePath);
         Event evt;
         try
         {

@@ -81,15 +81,15 @@ public class LassoMcMaster : Lasso
         IServiceProvider provider = BuildServiceProvider();
 
         // Disable the console logging if this is the async task. Async task log to file, rather than console to avoid confusing startup order issues.
-        var _sendAsyncTelemetry = args.Length >= 2 && args[0] == SelfSendEventCommandName && args[1].EndsWith("tmp");
+        var sendingTelemetryProcess = args.Length >= 2 && args[0] == SelfSendEventCommandName && args[1].EndsWith("tmp");
         // The provider gets its verbosity from AddDefaultServices, so services must be registered
         // before this line.
-        NLog.LogManager.Configuration = provider.GetRequiredService<INLogConfigProvider>().GetConfig(!_sendAsyncTelemetry);
+        NLog.LogManager.Configuration = provider.GetRequiredService<INLogConfigProvider>().GetConfig(!sendingTelemetryProcess);
 
         // If this is the async telemetry sender process, send the telemetry file.
         // Must do this after the configuration of the logger is complete to avoid
         // multiple configurations of NLog and the resulting duplicate messages.
-        if (_sendAsyncTelemetry)
+        if (sendingTelemetryProcess)
         {
             return SendAsyncTelemetry(args, _telemetryBackend);
         }
