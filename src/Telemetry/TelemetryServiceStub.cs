@@ -26,11 +26,11 @@ namespace Microsoft.Office.Lasso.Telemetry
             // Built without an ingestion token, so stub output never includes it.
             var e = new Event(name, eventData);
 
-            string s = $"Telemetry Stub: ProcessEvent:\n{e}\n";
+            string output = $"Telemetry Stub: ProcessEvent:\n{e}\n";
 
-            _logger.LogDebug(s);
+            _logger.LogDebug(output);
 
-            _lastEventOutput = s;
+            _lastEventOutput = output;
 
             Events.Add((name, eventData));
         }

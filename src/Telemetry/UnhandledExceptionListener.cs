@@ -49,12 +49,12 @@ namespace Microsoft.Office.Lasso.Telemetry
                 return;
             }
 
-            var eventDataData = new EventData();
+            var eventData = new EventData();
             // Non-Exception throwables, possible from other languages, are reported by type and
             // text instead.
-            eventDataData.Add("Type", exceptionObject.GetType());
-            eventDataData.Add(nameof(exceptionObject.ToString), exceptionObject.ToString());
-            telemetryService.SendEvent(UnhandledExceptionEventName, eventDataData);
+            eventData.Add("Type", exceptionObject.GetType());
+            eventData.Add(nameof(exceptionObject.ToString), exceptionObject.ToString());
+            telemetryService.SendEvent(UnhandledExceptionEventName, eventData);
         }
     }
 }
