@@ -60,7 +60,7 @@ public class StandardOptions : IConvention
         app
             .Option("--" + VerbosityLongName, "Configure the minimum log level to show.", CommandOptionType.SingleValue)
             .Accepts()
-            .Values("trace", DebugLongName, "info", "information", "warn", "warning", "error", "critical", "fatal", "none", "off");
+            .Values("trace", "debug", "info", "information", "warn", "warning", "error", "critical", "fatal", "none", "off");
     }
 
     /// <summary>
