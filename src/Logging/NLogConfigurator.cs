@@ -284,7 +284,7 @@ namespace Microsoft.Office.Lasso.Logging
         /// </summary>
         internal static JsonLayout GetJsonLayout()
         {
-            var layout = new JsonLayout
+            return new JsonLayout
             {
                 IncludeAllProperties = true,
                 Attributes =
@@ -296,7 +296,6 @@ namespace Microsoft.Office.Lasso.Logging
                     new JsonAttribute("exception", GetJsonExceptionLayout(), false),
                 }
             };
-            return layout;
         }
 
         /// <summary>
@@ -334,9 +333,8 @@ namespace Microsoft.Office.Lasso.Logging
                 throw new CannotBeNullException(nameof(applicationName));
             }
 
-            _appName = applicationName;
             // Lower-cased with spaces replaced, e.g. "My Tool" becomes "my_tool".
-            _appName = _appName.ToLowerInvariant().Replace(' ', '_');
+            _appName = applicationName.ToLowerInvariant().Replace(' ', '_');
             // A null verbosity defaults to info; an empty string instead throws later in
             // LogLevelFromVerbosity.
             _verbosity = verbosity ?? "info";
@@ -350,7 +348,7 @@ namespace Microsoft.Office.Lasso.Logging
         /// <summary>
         /// Coloured console target carrying the background-aware highlighting rules.
         /// </summary>
-        public ColoredConsoleTarget RobustColoredConsoleTarget(string name = "consoleOut", string layoutTemplate = "${message}")
+        public ColoredConsoleTarget RobustColoredConsoleTarget(string name = "consoleOut", string layoutTemplate = SimpleLayout)
         {
             var target = new ColoredConsoleTarget(name) { Layout = layoutTemplate };
 
@@ -365,8 +363,7 @@ namespace Microsoft.Office.Lasso.Logging
 
         public LoggingConfiguration GetConfig( bool enableLogFile)
         {
-            var config = DefaultLoggingConfiguration(enableLogFile);
-            return config;
+            return DefaultLoggingConfiguration(enableLogFile);
         }
     }
 }
