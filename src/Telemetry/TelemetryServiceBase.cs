@@ -209,8 +209,7 @@ namespace Microsoft.Office.Lasso.Telemetry
                 // UserDomainName can throw on some platforms.
                 try
                 {
-                    string userDomainName = Environment.UserDomainName;
-                    contextItems.Add((Constants.User.Domain,        userDomainName));
+                    contextItems.Add((Constants.User.Domain,        Environment.UserDomainName));
                 }
                 catch (PlatformNotSupportedException)
                 {
@@ -228,8 +227,8 @@ namespace Microsoft.Office.Lasso.Telemetry
 
                 // A missing ReleaseId value falls back to the empty-string default given to the
                 // registry lookup.
-                string ReleaseId = GetWindowsReleaseId() ?? string.Empty;
-                contextItems.Add((Constants.Device.Release,         ReleaseId));
+                string releaseId = GetWindowsReleaseId() ?? string.Empty;
+                contextItems.Add((Constants.Device.Release,         releaseId));
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
